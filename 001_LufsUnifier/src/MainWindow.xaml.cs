@@ -552,7 +552,7 @@ public partial class MainWindow : Window
 
                 var trimmedDir = Path.Combine(runDir, "trimmed");
                 var (trimmedFiles, trimInfos) = await trimmer.ProcessFilesAsync(
-                    processFiles, trimmedDir, settings.MaxWorkers, markDenoised: true).ConfigureAwait(false);
+                    processFiles, trimmedDir, settings.MaxWorkers).ConfigureAwait(false);
 
                 AppendLog("");
                 int idx = 0;

@@ -38,7 +38,7 @@ namespace LufsUnifier.Core
                 source = new AudioFile(sourcePath, readOnly: true);
                 target = new AudioFile(targetPath, readOnly: true);
 
-                foreach (var field in TagFieldCatalog.CarriedFields)
+                foreach (var field in TagFieldCatalog.Fields)
                 {
                     // Each carried field on the target takes the source's value, with no check for
                     // empty values.
@@ -50,7 +50,7 @@ namespace LufsUnifier.Core
                     target.SetPictures(source.GetPictures());
                 }
 
-                target.Save(SaveMode.EditAnyway);
+                target.Save();
                 return true;
             }
             catch (Exception)
@@ -89,7 +89,7 @@ namespace LufsUnifier.Core
             Read(filePath, file =>
             {
                 var count = 0;
-                foreach (var field in TagFieldCatalog.CarriedFields)
+                foreach (var field in TagFieldCatalog.Fields)
                 {
                     if (!string.IsNullOrEmpty(file.Value(field.Id))) count++;
                 }

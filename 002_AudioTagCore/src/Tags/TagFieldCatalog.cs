@@ -143,7 +143,7 @@ public static class TagFieldCatalog
     /// fields such as DiscNumber and DiscTotal share the same physical slot (TPOS, DISCNUMBER,
     /// disk, Disc) and split it by rule. A value of "2/3" in TPOS gives DiscNumber the part before
     /// the slash and DiscTotal the part after it. In MP4 the first and second values of "disk" are
-    /// split the same way. Each pair names the other through relatedFieldId, and those Ids must
+    /// split the same way. Each pair names the other through Companion, and those Ids must
     /// match catalogued ones.
     /// </summary>
     private static List<TagFieldDefinition> BuildFields() =>
@@ -207,7 +207,7 @@ public static class TagFieldCatalog
                 new TagStorageSlot(TagFormat.Mp4, "disk", TagSlotRule.FirstValue),
                 new TagStorageSlot(TagFormat.Ape, "Disc", TagSlotRule.NumberBeforeSlash),
             ],
-            TagFieldGroup.Album, relatedFieldId: "DiscTotal"),
+            TagFieldGroup.Album, Companion: "DiscTotal"),
 
         new TagFieldDefinition(
             "DiscTotal", "ディスク総数", TagValueKind.Number,
@@ -219,7 +219,7 @@ public static class TagFieldCatalog
                 new TagStorageSlot(TagFormat.Mp4, "disk", TagSlotRule.SecondValue),
                 new TagStorageSlot(TagFormat.Ape, "Disc", TagSlotRule.NumberAfterSlash),
             ],
-            TagFieldGroup.Album, relatedFieldId: "DiscNumber"),
+            TagFieldGroup.Album, Companion: "DiscNumber"),
 
         new TagFieldDefinition(
             "TrackNumber", "トラック番号", TagValueKind.Text,
@@ -232,7 +232,7 @@ public static class TagFieldCatalog
                 new TagStorageSlot(TagFormat.RiffInfo, "ITRK"),
                 new TagStorageSlot(TagFormat.RiffInfo, "IPRT"),
             ],
-            TagFieldGroup.Track, relatedFieldId: "TrackTotal"),
+            TagFieldGroup.Track, Companion: "TrackTotal"),
 
         new TagFieldDefinition(
             "TrackTotal", "トラック総数", TagValueKind.Number,
@@ -244,7 +244,7 @@ public static class TagFieldCatalog
                 new TagStorageSlot(TagFormat.Mp4, "trkn", TagSlotRule.SecondValue),
                 new TagStorageSlot(TagFormat.Ape, "Track", TagSlotRule.NumberAfterSlash),
             ],
-            TagFieldGroup.Track, relatedFieldId: "TrackNumber"),
+            TagFieldGroup.Track, Companion: "TrackNumber"),
 
         new TagFieldDefinition(
             "ReleaseDate", "リリース日", TagValueKind.Date,
