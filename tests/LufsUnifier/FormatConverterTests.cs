@@ -128,6 +128,9 @@ public sealed class FormatConverterTests : IDisposable
             Assert.Equal((44100, 16), Format(cd));
             Assert.Equal(Title(s.OutputPath), Title(cd));
         }
+
+        // The run's work folder, with the decoded WAVs, goes as RunProcessingAsync ends.
+        Assert.True(FileUtils.SafeDeleteDirectory(converter.TempDir));
     }
 
     private static (int rate, int bits) Format(string path)
