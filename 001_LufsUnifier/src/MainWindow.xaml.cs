@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -24,6 +25,8 @@ public partial class MainWindow : Window
     private readonly FfmpegService _ffmpeg = new();
     private bool _processing;
     private bool _cancelRequested;
+    // Counts UpdateFileInfo calls, so only the newest duration sum writes the file info line.
+    private int _fileInfoVersion;
     private const double BytesPerGb = 1024.0 * 1024.0 * 1024.0;
     private const string FileFilter = "Audio Files|*.wav;*.flac;*.m4a|WAV Files|*.wav|FLAC Files|*.flac|M4A Files|*.m4a|All Files|*.*";
 
@@ -219,6 +222,7 @@ public partial class MainWindow : Window
     {
         // Start stays disabled while a run is active, even if files are added during it.
         BtnStart.IsEnabled = _files.Count > 0 && !_processing;
+        var version = ++_fileInfoVersion;
 
         if (_files.Count == 0)
         {
@@ -231,8 +235,8 @@ public partial class MainWindow : Window
         var paths = _files.Select(f => f.FullPath).ToList();
         var fileCount = _files.Count;
 
-        // The duration sum is fire-and-forget. If it is called twice in quick succession,
-        // whichever task finishes last writes the text.
+        // The duration sum is fire-and-forget. If it is called twice in quick succession, only
+        // the task of the last call writes the text.
         _ = Task.Run(() =>
         {
             double totalSec = 0;
@@ -255,8 +259,9 @@ public partial class MainWindow : Window
             // TextBlock can only be updated on the UI thread.
             Dispatcher.Invoke(() =>
             {
-                // The hh format wraps at 24 hours. A total of 25 hours shows as 01:00:00.
-                FileInfoText.Text = $"{fileCount} files | {ts:hh\\:mm\\:ss}";
+                // Hours are counted in full, so a total of 25 hours shows as 25:00:00.
+                if (version == _fileInfoVersion)
+                    FileInfoText.Text = $"{fileCount} files | {(int)ts.TotalHours:00}:{ts:mm\\:ss}";
             });
         });
     }
@@ -521,7 +526,7 @@ public partial class MainWindow : Window
             if (processFiles.Count == 0)
             {
                 AppendLog("No valid files to process.");
-                return;
+                throw new InvalidOperationException("No valid files to process.");
             }
 
             // Output always goes next to the first queued file, even when the other files come
@@ -1056,8 +1061,15 @@ public partial class MainWindow : Window
             $"# Generated: {DateTime.Now:yyyy-MM-dd HH:mm:ss}" + "\n\n" +
             serializer.Serialize(config);
 
-        File.WriteAllText(dialog.FileName, yaml);
-        AppendLog("Settings saved: " + dialog.FileName);
+        try
+        {
+            File.WriteAllText(dialog.FileName, yaml);
+            AppendLog("Settings saved: " + dialog.FileName);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Failed to save settings: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void LoadSettings_Click(object sender, RoutedEventArgs e)
@@ -1107,19 +1119,19 @@ public partial class MainWindow : Window
             {
                 if (processing.TryGetValue("target_tp_db", out var tp))
                 {
-                    SliderTargetTp.Value = Convert.ToDouble(tp);
+                    SliderTargetTp.Value = Convert.ToDouble(tp, CultureInfo.InvariantCulture);
                 }
                 if (processing.TryGetValue("max_iterations", out var iter))
                 {
-                    SliderMaxIter.Value = Convert.ToDouble(iter);
+                    SliderMaxIter.Value = Convert.ToDouble(iter, CultureInfo.InvariantCulture);
                 }
                 if (processing.TryGetValue("max_workers", out var workers))
                 {
-                    SliderMaxWorkers.Value = Convert.ToDouble(workers);
+                    SliderMaxWorkers.Value = Convert.ToDouble(workers, CultureInfo.InvariantCulture);
                 }
                 if (processing.TryGetValue("tp_convergence_margin", out var margin))
                 {
-                    SliderTpConvergence.Value = Convert.ToDouble(margin);
+                    SliderTpConvergence.Value = Convert.ToDouble(margin, CultureInfo.InvariantCulture);
                 }
             }
 
@@ -1127,23 +1139,23 @@ public partial class MainWindow : Window
             {
                 if (st.TryGetValue("threshold_db", out var thresh))
                 {
-                    SliderSilenceThreshold.Value = Convert.ToDouble(thresh);
+                    SliderSilenceThreshold.Value = Convert.ToDouble(thresh, CultureInfo.InvariantCulture);
                 }
                 if (st.TryGetValue("min_silence_duration", out var minDur))
                 {
-                    SliderMinDuration.Value = Convert.ToDouble(minDur);
+                    SliderMinDuration.Value = Convert.ToDouble(minDur, CultureInfo.InvariantCulture);
                 }
                 if (st.TryGetValue("head_keep_duration", out var head))
                 {
-                    SliderHeadKeep.Value = Convert.ToDouble(head);
+                    SliderHeadKeep.Value = Convert.ToDouble(head, CultureInfo.InvariantCulture);
                 }
                 if (st.TryGetValue("tail_keep_duration", out var tail))
                 {
-                    SliderTailKeep.Value = Convert.ToDouble(tail);
+                    SliderTailKeep.Value = Convert.ToDouble(tail, CultureInfo.InvariantCulture);
                 }
                 if (st.TryGetValue("frame_length", out var frame))
                 {
-                    SliderFrameLength.Value = Convert.ToDouble(frame);
+                    SliderFrameLength.Value = Convert.ToDouble(frame, CultureInfo.InvariantCulture);
                 }
             }
 

@@ -24,11 +24,12 @@ public class SilenceTrimmerTests : IDisposable
     public async Task ProcessFilesAsync_WritesTrimmedCopiesWithMarginsAndTags()
     {
         var sources = new List<string>();
-        foreach (var name in new[] { "first", "second" })
+        // ffmpeg writes the float file with an extensible format header.
+        foreach (var (name, codec) in new[] { ("first", "pcm_s16le"), ("second", "pcm_f32le") })
         {
             sources.Add(_audio.Make(name + ".wav",
                 "aevalsrc=if(between(t\\,2\\,3)\\,0.5*sin(2*PI*440*t)\\,0):s=44100:d=5",
-                "-c:a", "pcm_s16le", "-metadata", "title=Tone " + name, "-metadata", "artist=Tester"));
+                "-c:a", codec, "-metadata", "title=Tone " + name, "-metadata", "artist=Tester"));
         }
         var trimmer = new SilenceTrimmer();
 
@@ -41,9 +42,11 @@ public class SilenceTrimmerTests : IDisposable
             // The tone starts at 2 s and ends at 3 s: 0.2 s of head and 1.0 s of tail stay.
             Assert.InRange(info.HeadRemoved, 1.70, 1.80);
             Assert.InRange(info.TailRemoved, 1.00, 1.10);
-            var (samples, rate, channels, bits) = AudioProcessor.ReadWavFile(info.OutputPath);
-            Assert.Equal((44100, 1, 16), (rate, channels, bits));
+            var (samples, rate, channels, bits, isFloat) = AudioProcessor.ReadWavFileEx(info.OutputPath);
+            var floatSource = info.InputPath == sources[1];
+            Assert.Equal((44100, 1, floatSource ? 32 : 16, floatSource), (rate, channels, bits, isFloat));
             Assert.InRange(samples.Length / (double)rate, 2.15, 2.25);
+            Assert.InRange(samples.Max(), 0.49, 0.51);
 
             var tags = new AudioFile(info.OutputPath);
             Assert.Equal("Tone " + Path.GetFileNameWithoutExtension(info.InputPath), tags.Title);
@@ -84,9 +87,12 @@ public class SilenceTrimmerTests : IDisposable
 
         var (start, end) = new SilenceTrimmer { HeadKeepDuration = 0.5, TailKeepDuration = 2.0 }
             .FindTrimPoints(samples, 1, Rate);
+        var toneToTheEnd = ToneBetweenSilence(1, 2, 0);
+        var (_, endOfTone) = new SilenceTrimmer().FindTrimPoints(toneToTheEnd, 1, Rate);
 
         Assert.InRange(start / (double)Rate, 1.40, 1.50);
         Assert.InRange(end / (double)Rate, 4.90, 5.00);
+        Assert.Equal(toneToTheEnd.Length, endOfTone);
     }
 
     [Theory]

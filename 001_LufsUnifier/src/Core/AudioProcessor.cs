@@ -96,8 +96,7 @@ public static class AudioProcessor
         int sampleRate = fmt.SampleRate;
         int channels = fmt.Channels;
         int bitsPerSample = fmt.BitsPerSample;
-        // NAudio の WaveFileReader で WAVE_FORMAT_IEEE_FLOAT は WaveFormatEncoding.IeeeFloat で返される
-        bool isFloat = fmt.Encoding == WaveFormatEncoding.IeeeFloat;
+        bool isFloat = IsFloatFormat(fmt);
         // Integer division assumes byte-aligned depths; a 12-bit or 20-bit file would give a
         // truncated stride and misread every sample.
         int bytesPerSample = bitsPerSample / 8;
@@ -148,6 +147,13 @@ public static class AudioProcessor
         return (allSamples.ToArray(), sampleRate, channels, bitsPerSample, isFloat);
     }
 
+    // NAudio の WaveFileReader で WAVE_FORMAT_IEEE_FLOAT は WaveFormatEncoding.IeeeFloat で返される。
+    // WAVE_FORMAT_EXTENSIBLE では追加データ6バイト目からの SubFormat が浮動小数点か否かを示す。
+    private static bool IsFloatFormat(WaveFormat fmt) =>
+        fmt.Encoding == WaveFormatEncoding.IeeeFloat
+        || (fmt.Encoding == WaveFormatEncoding.Extensible && fmt is WaveFormatExtraData extra
+            && new Guid(extra.ExtraData.AsSpan(6, 16)) == AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
+
     // 24bit 整数PCMサンプルをfloatへ変換する。
     private static float Int24ToFloat(byte[] buffer, int offset)
     {
@@ -173,7 +179,7 @@ public static class AudioProcessor
         var fmt = reader.WaveFormat;
         // Opens only the header, so callers can match the source format without decoding all
         // samples.
-        return (fmt.SampleRate, fmt.BitsPerSample, fmt.Encoding == WaveFormatEncoding.IeeeFloat);
+        return (fmt.SampleRate, fmt.BitsPerSample, IsFloatFormat(fmt));
     }
 
     /// <summary>

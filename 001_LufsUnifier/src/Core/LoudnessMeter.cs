@@ -293,9 +293,9 @@ public sealed class LoudnessMeter
 
         double k = Math.Tan(Math.PI * f0 / fs);
         double a0 = 1.0 + k / q + k * k;
-        double b0 = 1.0 / a0;
-        double b1 = -2.0 / a0;
-        double b2 = 1.0 / a0;
+        double b0 = 1.0;
+        double b1 = -2.0;
+        double b2 = 1.0;
         double a1 = 2.0 * (k * k - 1.0) / a0;
         double a2 = (1.0 - k / q + k * k) / a0;
 

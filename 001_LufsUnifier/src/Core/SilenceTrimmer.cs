@@ -188,8 +188,8 @@ namespace LufsUnifier.Core
                 {
                     int keepFrames = (int)(TailKeepDuration * sampleRate / hopSize);
                     // The tail margin is counted from the start of the last non-silent window (1.0
-                    // s gives 20 hops) and is capped at the number of windows.
-                    endSilenceFrameIdx = Math.Min(isSilence.Length, i + keepFrames);
+                    // s gives 20 hops); past the last window it reaches the end of the file.
+                    endSilenceFrameIdx = i + keepFrames;
                     break;
                 }
             }
