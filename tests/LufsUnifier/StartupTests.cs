@@ -12,9 +12,9 @@ public class StartupTests
     public void StartupUri_NamesAPageTheBuiltProgramHolds()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "001_LufsUnifier", "src", "App.xaml")))
+        while (!File.Exists(Path.Combine(dir.FullName, "LufsUnifier", "src", "App.xaml")))
             dir = dir.Parent!;
-        var startupUri = (string)XDocument.Load(Path.Combine(dir.FullName, "001_LufsUnifier", "src", "App.xaml"))
+        var startupUri = (string)XDocument.Load(Path.Combine(dir.FullName, "LufsUnifier", "src", "App.xaml"))
             .Root!.Attribute("StartupUri")!;
 
         // An attribute-only App.xaml has the application's root as its base; with markup of its own, its own place.
