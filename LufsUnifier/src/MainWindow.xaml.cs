@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         UpdateWorkFolderText();
 
         // CPU-based default: half the logical processors, minimum 4
-        int defaultWorkers = Math.Max(4, Environment.ProcessorCount / 2);
+        int defaultWorkers = Math.Max(Constants.DefaultMaxWorkers, Environment.ProcessorCount / 2);
         // The upper bound matters only on machines with fewer than four logical processors, where
         // the minimum of 4 would exceed the CPU count. For example, 2 processors give Max(4, 1) =
         // 4, which is then capped to 2.
@@ -440,7 +440,7 @@ public partial class MainWindow : Window
     private async Task RunProcessingAsync(List<string> filePaths, ProcessingSettings settings)
     {
         // Per-run private subdirectory for intermediate files, removed in `finally`.
-        var runDir = Path.Combine(settings.WorkFolder, $"LufsUnifier_work_{Guid.NewGuid():N}");
+        var runDir = Path.Combine(settings.WorkFolder, $"{Constants.WorkRunDirPrefix}{Guid.NewGuid():N}");
         Directory.CreateDirectory(runDir);
 
         var converter = new FormatConverter(_ffmpeg)
@@ -498,7 +498,7 @@ public partial class MainWindow : Window
 
                 // WAV input is used in place. Only other formats are decoded to a temp WAV in
                 // runDir.
-                if (ext == ".wav")
+                if (ext == Constants.WavExtension)
                 {
                     processFiles.Add(filePath);
                     originalNames[filePath] = baseName;
@@ -532,7 +532,7 @@ public partial class MainWindow : Window
             // Output always goes next to the first queued file, even when the other files come
             // from different folders.
             var baseDir = Path.GetDirectoryName(filePaths[0]) ?? ".";
-            var outputDir = Path.Combine(baseDir, "output_unified");
+            var outputDir = Path.Combine(baseDir, Constants.OutputDirName);
 
             // STEP 1: Silence Trimming
             if (settings.EnableSilenceTrimming)
@@ -555,7 +555,7 @@ public partial class MainWindow : Window
                         originalSourcePaths.TryGetValue(p, out var name) ? name : p)
                 };
 
-                var trimmedDir = Path.Combine(runDir, "trimmed");
+                var trimmedDir = Path.Combine(runDir, Constants.TrimmedDirName);
                 var (trimmedFiles, trimInfos) = await trimmer.ProcessFilesAsync(
                     processFiles, trimmedDir, settings.MaxWorkers).ConfigureAwait(false);
 
@@ -766,7 +766,7 @@ public partial class MainWindow : Window
                 AppendLog("Converting to CD format...");
                 AppendLog("Resampling method: soxr HQ (high quality)");
                 AppendLog("Dithering: TPDF triangular (16-bit conversion)");
-                AppendLog("Output directory: " + Path.Combine(outputDir, "output_cd44"));
+                AppendLog("Output directory: " + Path.Combine(outputDir, Constants.CdFormatDirName));
                 AppendLog("");
 
                 // Runs synchronously on the worker thread and writes to output_cd44 under
@@ -777,7 +777,7 @@ public partial class MainWindow : Window
                 AppendLog($"CD format conversion completed");
                 AppendLog($"  Converted: {convertedCount} file(s)");
                 AppendLog($"  Copied: {copiedCount} file(s)");
-                AppendLog("  Output: " + Path.Combine(outputDir, "output_cd44"));
+                AppendLog("  Output: " + Path.Combine(outputDir, Constants.CdFormatDirName));
             }
             else if (!settings.EnableCdFormat)
             {
@@ -792,7 +792,7 @@ public partial class MainWindow : Window
             {
                 // The timestamp in the name keeps repeated runs from overwriting earlier logs in
                 // the same output folder.
-                var logFileName = $"LUFS_processing_log_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
+                var logFileName = $"{Constants.LogFileNamePrefix}_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
                 var logPath = Path.Combine(outputDir, logFileName);
                 try
                 {
@@ -953,7 +953,7 @@ public partial class MainWindow : Window
         foreach (var path in paths)
         {
             // The extension is compared case-insensitively, so "TRACK.WAV" counts as WAV.
-            if (Path.GetExtension(path).Equals(".wav", StringComparison.OrdinalIgnoreCase))
+            if (Path.GetExtension(path).Equals(Constants.WavExtension, StringComparison.OrdinalIgnoreCase))
             {
                 if (trimming)
                 {
@@ -977,24 +977,24 @@ public partial class MainWindow : Window
     private void ResetProcessingDefaults_Click(object sender, RoutedEventArgs e)
     {
         // These values must stay in step with the slider defaults in the XAML.
-        SliderTargetTp.Value = -0.5;
-        SliderMaxIter.Value = 10;
+        SliderTargetTp.Value = Constants.DefaultTargetTp;
+        SliderMaxIter.Value = Constants.DefaultMaxIterations;
 
-        int defaultWorkers = Math.Max(4, Environment.ProcessorCount / 2);
+        int defaultWorkers = Math.Max(Constants.DefaultMaxWorkers, Environment.ProcessorCount / 2);
         defaultWorkers = Math.Min(defaultWorkers, Environment.ProcessorCount);
         SliderMaxWorkers.Value = defaultWorkers;
 
         // Setting the value triggers ValueChanged, which updates the text to "0.010".
-        SliderTpConvergence.Value = 0.010;
+        SliderTpConvergence.Value = Constants.DefaultTpConvergence;
     }
 
     private void ResetSilenceDefaults_Click(object sender, RoutedEventArgs e)
     {
-        SliderSilenceThreshold.Value = -50;
-        SliderMinDuration.Value = 0.05;
-        SliderHeadKeep.Value = 0.2;
-        SliderTailKeep.Value = 1.0;
-        SliderFrameLength.Value = 0.1;
+        SliderSilenceThreshold.Value = Constants.DefaultSilenceThreshold;
+        SliderMinDuration.Value = Constants.DefaultSilenceMinDuration;
+        SliderHeadKeep.Value = Constants.DefaultHeadKeep;
+        SliderTailKeep.Value = Constants.DefaultTailKeep;
+        SliderFrameLength.Value = Constants.DefaultSilenceFrameLength;
     }
 
     private void ResetWorkFolder_Click(object sender, RoutedEventArgs e)

@@ -326,11 +326,10 @@ public static class AudioProcessor
     /// </summary>
     public static void ApplyTriangularDither(float[] samples)
     {
-        double amplitude = DitherMagnitude;
         for (int i = 0; i < samples.Length; i++)
         {
             // 2つの一様乱数の和で三角分布のディザを生成する
-            double dither = (Random.Shared.NextDouble() - 0.5 + Random.Shared.NextDouble() - 0.5) * amplitude;
+            double dither = (Random.Shared.NextDouble() - 0.5 + Random.Shared.NextDouble() - 0.5) * DitherMagnitude;
             samples[i] = (float)(samples[i] + dither);
         }
     }

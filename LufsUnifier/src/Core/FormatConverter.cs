@@ -160,7 +160,7 @@ public class FormatConverter
         string? album = MetadataService.GetAlbumName(wavPath);
         string folder = album != null ? SafeFolderName(album) : "";
         string albumDir = Path.Combine(outputDir, folder.Length > 0 ? folder : Constants.AlacFallbackDirName);
-        string output = Path.Combine(albumDir, Path.GetFileNameWithoutExtension(wavPath) + ".m4a");
+        string output = Path.Combine(albumDir, Path.GetFileNameWithoutExtension(wavPath) + Constants.M4aExtension);
         string? cover = MetadataService.ExtractCoverArt(wavPath);
         try
         {

@@ -78,7 +78,7 @@ public sealed class LoudnessMeter
             _states[c] = new ChannelState(_splitOffsets.Length);
 
         // This works out to one second of frames per channel.
-        PreferredChunkFrames = (int)(sampleRate * 1000L / 1000);
+        PreferredChunkFrames = (int)((long)sampleRate * PreferredChunkMilliseconds / MillisecondsPerSecond);
         _planar = new float[channels][];
         for (int c = 0; c < channels; c++)
             _planar[c] = new float[PreferredChunkFrames];
@@ -167,8 +167,8 @@ public sealed class LoudnessMeter
     private static double BlockSum(ChannelState st, int startStep, BlockShape shape)
     {
         double blockSum = 0;
-        for (int st2 = 0; st2 < shape.FullSteps; st2++)
-            blockSum += st.StepSums[startStep + st2];
+        for (int step = 0; step < shape.FullSteps; step++)
+            blockSum += st.StepSums[startStep + step];
         if (shape.SplitIndex >= 0)
             blockSum += st.StepPrefixSums[shape.SplitIndex][startStep + shape.FullSteps];
         return blockSum;
@@ -405,9 +405,9 @@ public sealed class LoudnessMeter
         var finalPower = new double[channels];
         foreach (int blockIdx in relativeGated)
         {
-            double[] g2 = meanSquaresPerBlock[blockIdx];
+            double[] channelMeans = meanSquaresPerBlock[blockIdx];
             for (int ch = 0; ch < channels; ch++)
-                finalPower[ch] += g2[ch];
+                finalPower[ch] += channelMeans[ch];
         }
 
         double finalWeightedMs = 0.0;
@@ -485,12 +485,12 @@ public sealed class LoudnessMeter
     private static double[] BuildTruePeakCoeffsFlatRev()
     {
         // There are 4 phases × 12 taps = 48 coefficients, stored phase-major.
-        var flat = new double[4 * 12];  // TruePeakTaps
-        for (int phase = 0; phase < 4; phase++) // TruePeakPhases
+        var flat = new double[TruePeakPhases * TruePeakTaps];
+        for (int phase = 0; phase < TruePeakPhases; phase++)
         {
-            for (int pos = 0; pos < 12; pos++)
+            for (int pos = 0; pos < TruePeakTaps; pos++)
             {
-                flat[phase * 12 + pos] = TruePeakCoeffs[phase][11 - pos];
+                flat[phase * TruePeakTaps + pos] = TruePeakCoeffs[phase][TruePeakTaps - 1 - pos];
             }
         }
         return flat;
@@ -541,7 +541,7 @@ public sealed class LoudnessMeter
                     var p2 = v0 * pCoeffVecs[24];
                     var p3 = v0 * pCoeffVecs[36];
 
-                    for (int t = 1; t < 12; t++) // TruePeakTaps
+                    for (int t = 1; t < TruePeakTaps; t++)
                     {
                         var v = Vector256.Load(pInput + f + t);
                         p0 = Fma.MultiplyAdd(v, pCoeffVecs[t], p0);
@@ -564,11 +564,11 @@ public sealed class LoudnessMeter
             // FMA/AVX is unavailable.
             while (f < frames)
             {
-                for (int phase = 0; phase < 4; phase++) // TruePeakPhases
+                for (int phase = 0; phase < TruePeakPhases; phase++)
                 {
-                    double* phasePtr = pCoeffsFlat + (phase * 12);
+                    double* phasePtr = pCoeffsFlat + phase * TruePeakTaps;
                     double sum = 0.0;
-                    for (int t = 0; t < 12; t++) // TruePeakTaps
+                    for (int t = 0; t < TruePeakTaps; t++)
                     {
                         sum += phasePtr[t] * pInput[f + t];
                     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using LufsUnifier.Core;
 
 namespace LufsUnifier.Core
 {
@@ -14,27 +13,27 @@ namespace LufsUnifier.Core
         /// <summary>
         /// Silence threshold in dB, default -50dB
         /// </summary>
-        public double SilenceThresholdDb { get; set; } = -50.0;
+        public double SilenceThresholdDb { get; set; } = Constants.DefaultSilenceThreshold;
 
         /// <summary>
         /// Minimum silence duration in seconds, default 0.05s
         /// </summary>
-        public double MinSilenceDuration { get; set; } = 0.05;
+        public double MinSilenceDuration { get; set; } = Constants.DefaultSilenceMinDuration;
 
         /// <summary>
         /// Keep duration from start, default 0.2s (short head can preserve slight breath sounds)
         /// </summary>
-        public double HeadKeepDuration { get; set; } = 0.2;
+        public double HeadKeepDuration { get; set; } = Constants.DefaultHeadKeep;
 
         /// <summary>
         /// Keep duration from end, default 1.0s (reverb tail obvious, needs long tail to avoid choppy effect)
         /// </summary>
-        public double TailKeepDuration { get; set; } = 1.0;
+        public double TailKeepDuration { get; set; } = Constants.DefaultTailKeep;
 
         /// <summary>
         /// Frame length, 100ms
         /// </summary>
-        public double FrameLength { get; set; } = 0.1;
+        public double FrameLength { get; set; } = Constants.DefaultSilenceFrameLength;
 
         /// <summary>
         /// Verbose logging
@@ -276,7 +275,7 @@ namespace LufsUnifier.Core
             string ext = Path.GetExtension(sourcePath);
             // For example, "take.wav" becomes "take_trimmed.wav". Inputs that share a file name
             // but come from different folders map to the same output path.
-            return Path.Combine(trimmedDir, name + "_trimmed" + ext);
+            return Path.Combine(trimmedDir, name + Constants.TrimmedFileSuffix + ext);
         }
 
         public async Task<(List<string> trimmedFiles, List<TrimInfo> trimStats)> ProcessFilesAsync(IList<string> wavFiles, string trimmedDir, int coresToUse = 1, bool parallel = true)
