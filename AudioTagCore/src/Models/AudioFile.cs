@@ -1011,7 +1011,7 @@ public class AudioFile : INotifyPropertyChanged
 
             // The audio start is measured on the untouched copy. If it cannot be found, the audio
             // is treated as moving.
-            if (AudioDataStart.Find(work, _extension) is not { } movedTo)
+            if (AudioDataStart.Find(work, _extension) is not { } audioStart)
                 return true;   // cannot tell where it would start, so assume it moves
 
             using var abstraction = new StreamFileAbstraction(_fileName, work);
@@ -1022,7 +1022,7 @@ public class AudioFile : INotifyPropertyChanged
 
             // Any difference, including an audio start that can no longer be found after the save,
             // counts as moving.
-            return AudioDataStart.Find(work, _extension) != movedTo;
+            return AudioDataStart.Find(work, _extension) != audioStart;
         }
         catch (Exception)
         {
@@ -1135,16 +1135,15 @@ public class AudioFile : INotifyPropertyChanged
 
     private static bool ValidateRiffWaveHeader(Stream s)
     {
-        // Reads the first 12 bytes (XtraEntryHeaderLength is 12). On a mismatch the position is
-        // restored; on a match it is left just past the header, and callers seek before reading
-        // further.
+        // Reads the first 12 bytes. On a mismatch the position is restored; on a match it is left
+        // just past the header, and callers seek before reading further.
         if (s.Length < 12)
             return false;
 
         var savedPos = s.Position;
         s.Position = 0;
-        var hdr = new byte[XtraEntryHeaderLength];
-        if (s.Read(hdr, 0, XtraEntryHeaderLength) != XtraEntryHeaderLength)
+        var hdr = new byte[12];
+        if (s.Read(hdr, 0, 12) != 12)
         {
             s.Position = savedPos;
             return false;
@@ -1314,9 +1313,9 @@ public class AudioFile : INotifyPropertyChanged
 
             // The walk starts after the 12-byte RIFF header.
             long pos = 12;
-            long lastJunk = -1;
+            long lastChunk = -1;
             var fourcc = new byte[4];
-            uint lastJunkSize = 0;
+            uint lastChunkSize = 0;
             var chunkHeader = new byte[8];
 
             while (pos < fileLen)
@@ -1344,16 +1343,16 @@ public class AudioFile : INotifyPropertyChanged
 
                 // The position, id and size of every chunk are recorded, so after the loop they
                 // describe the last whole chunk, whatever its id.
-                lastJunk = pos;
+                lastChunk = pos;
                 Array.Copy(chunkHeader, fourcc, 4);
-                lastJunkSize = size;
+                lastChunkSize = size;
                 pos = next;
             }
 
             // The method goes on only when a gap remains after the last whole chunk and that chunk
             // is JUNK.
             if (pos >= fileLen
-                || lastJunk < 0
+                || lastChunk < 0
                 || fourcc[0] != (byte)'J'
                 || fourcc[1] != (byte)'U'
                 || fourcc[2] != (byte)'N'
@@ -1378,8 +1377,8 @@ public class AudioFile : INotifyPropertyChanged
 
             // The gap is added to the chunk's size: a JUNK chunk of size 28 followed by 4 zero
             // bytes is rewritten with size 32.
-            uint absorbed = (uint)((long)lastJunkSize + trailing);
-            fs.Position = lastJunk + 4;
+            uint absorbed = (uint)(lastChunkSize + trailing);
+            fs.Position = lastChunk + 4;
             fs.Write(BitConverter.GetBytes(absorbed), 0, 4);
         }
         catch { }
@@ -1399,7 +1398,7 @@ public class AudioFile : INotifyPropertyChanged
 
             // Start of the current run of LIST chunks, of any list type. The first non-LIST chunk
             // after a run returns without cutting, so only a run that reaches the end is removed.
-            long earliestListInfo = -1;
+            long listRunStart = -1;
             long pos = 12;
             var hdr = new byte[8];
 
@@ -1426,15 +1425,15 @@ public class AudioFile : INotifyPropertyChanged
                 if (next > fileLen)
                     return;
 
-                bool isListInfo = hdr[0] == (byte)'L' && hdr[1] == (byte)'I' && hdr[2] == (byte)'S'
-                                  && hdr[3] == (byte)'T';
+                bool isList = hdr[0] == (byte)'L' && hdr[1] == (byte)'I' && hdr[2] == (byte)'S'
+                              && hdr[3] == (byte)'T';
 
-                if (isListInfo)
+                if (isList)
                 {
-                    if (earliestListInfo < 0)
-                        earliestListInfo = pos;
+                    if (listRunStart < 0)
+                        listRunStart = pos;
                 }
-                else if (earliestListInfo >= 0)
+                else if (listRunStart >= 0)
                 {
                     return;
                 }
@@ -1444,10 +1443,10 @@ public class AudioFile : INotifyPropertyChanged
 
             // Nothing is cut when there is no run (-1) or when the run starts right after the
             // header, which would leave a bare header.
-            if (earliestListInfo <= 12)
+            if (listRunStart <= 12)
                 return;
 
-            fs.SetLength(earliestListInfo);
+            fs.SetLength(listRunStart);
         }
         catch { }
     }
@@ -1476,8 +1475,7 @@ public class AudioFile : INotifyPropertyChanged
     private const int FourCcLength = 4;
     private const int XtraNumberLength = 4;
     /// <summary>
-    /// The smallest valid Xtra entry, as checked by XtraEntryChainIsIntact; ValidateRiffWaveHeader
-    /// also reads this many bytes.
+    /// The smallest valid Xtra entry, as checked by XtraEntryChainIsIntact.
     /// </summary>
     private const int XtraEntryHeaderLength = 12;
     /// <summary>
