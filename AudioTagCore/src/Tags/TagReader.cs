@@ -5,8 +5,6 @@ using TagLib.Id3v2;
 using TagLib.Mpeg4;
 using TagLib.Ogg;
 using TagLib.Riff;
-using TLTag = TagLib.Tag;
-using TLTagTypes = TagLib.TagTypes;
 
 namespace AudioTagCore.Tags;
 
